@@ -79,7 +79,7 @@ namespace host
                     Ports = {new ServerPort("localhost", 0, ServerCredentials.Insecure)}
                };
 
-               var factory = ProtoBuf.Grpc.Configuration.ClientFactory.Create(ProtoBuf.Grpc.Configuration.BinderConfiguration.Create(serviceBinder: new UniversalServiceBinder()));
+               var factory = ProtoBuf.Grpc.Configuration.ClientFactory.Create(ProtoBuf.Grpc.Configuration.BinderConfiguration.Create(binder: new UniversalServiceBinder()));
                _server.Services.AddCodeFirst<ITestExecutionService>(this, factory);
                
                _server.Start();

@@ -325,10 +325,10 @@ namespace UniversalAutomation.Host
             // finally block removes it.
             if (!string.IsNullOrEmpty(request.Content))
             {
-                var endpoint = new Endpoint { Name = Guid.NewGuid().ToString() };
-                endpointId = endpoint.Name;
-                endpoint.ScriptBlock = request.Content;
-                _endpointService.Register(endpoint);
+                var inlineEndpoint = new Endpoint { Name = Guid.NewGuid().ToString() };
+                endpointId = inlineEndpoint.Name;
+                inlineEndpoint.ScriptBlock = request.Content;
+                _endpointService.Register(inlineEndpoint);
             }
 
             var context = new PowerShellUniversal.ExecutionContext();
