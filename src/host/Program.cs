@@ -197,7 +197,7 @@ namespace Host
         {
             // The packet is wrapped in a one-element array to meet the non-empty list that
             // PrintOscPackets requires.
-            Cmd.PrintOscPackets(Direction.Inbound, new[] { e.Packet });
+            Cmd.PrintOscPackets(Direction.In, new[] { e.Packet });
         }
     }
 }
