@@ -121,7 +121,7 @@ namespace VRHost
             // Modules are unloaded before patches are removed and the behaviour is destroyed, so
             // module teardown still runs with the host in place.
             ModuleRuntime.UnloadAll();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
             if (_host != null) Object.Destroy(_host);
             _host = null;
             return true;

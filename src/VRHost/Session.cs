@@ -366,7 +366,7 @@ internal static class Session
             character = GameInfo.Character,
             game_server = GameInfo.ServerName,
             game_server_address = GameInfo.ServerAddress,
-            usage = usage.Select(u => new { module = u.Module, activations = u.Activations, seconds = u.Seconds }).ToList(),
+            usage = usage.Select(u => new { module = u.module, activations = u.activeSec, seconds = u.loadedSec }).ToList(),
         };
         Run(async () =>
         {
@@ -587,7 +587,7 @@ internal static class Session
             game_server = GameInfo.ServerName,
             game_server_address = GameInfo.ServerAddress,
             modules = ModuleRuntime.Modules.Select(m => m.Name).ToList(),
-            usage = usage.Select(u => new { module = u.Module, activations = u.Activations, seconds = u.Seconds }).ToList(),
+            usage = usage.Select(u => new { module = u.module, activations = u.activeSec, seconds = u.loadedSec }).ToList(),
         };
         Run(async () =>
         {
