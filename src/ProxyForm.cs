@@ -23,7 +23,6 @@ internal class ProxyForm : Form
         MinimizeBox = false;
         MaximizeBox = false;
         ClientSize = new Size(460, 404);
-        Font = new System.Drawing.Font("Segoe UI", 13, GraphicsUnit.Pixel);
 
         Controls.Add(new Label { Text = "Mỗi dòng một proxy: host:port hoặc host:port:user:pass, thêm http:// ở đầu nếu là proxy HTTP", Location = new Point(12, 8), Size = new Size(436, 36) });
         list.Multiline = true;
