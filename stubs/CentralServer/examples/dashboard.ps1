@@ -1,0 +1,1 @@
+@{ type = 'page'; title = 'Example'; children = @(@{ type = 'text'; text = 'Hello' }) }

@@ -1,0 +1,5 @@
+Describe 'Failing' {
+    It 'compares' {
+        'a' | Should -Be 'b'
+    }
+}
