@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Grpc.Core;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using PowerShellUniversal;
 using PowerShellUniversal.Host.Terminal;
 using PowerShellUniversal.Interfaces;
@@ -139,8 +140,8 @@ namespace CentralServer
                 Content = "param($Name) @{ Greeting = \"Hello $Name\"; Time = (Get-Date).ToString('o') }",
                 Parameters = { new DashboardParameter { Key = "Name", Value = "World" } }
             };
-            Print("ExecuteEndpoint (inline)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(inline)));
-            Print("ExecuteEndpoint (unknown id)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { ConnectionId = "connection-1", EndpointId = "unknown" })));
+            Print("ExecuteEndpoint (inline)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(inline), new StringEnumConverter()));
+            Print("ExecuteEndpoint (unknown id)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { ConnectionId = "connection-1", EndpointId = "unknown" }), new StringEnumConverter()));
             Print("GetDiagnostics", JsonConvert.SerializeObject(await dashboard.GetDiagnostics()));
 
             await dashboard.OnDisconnect("connection-1");
