@@ -5,7 +5,6 @@ using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Language;
 using System.Threading.Tasks;
-using host;
 using PowerShellUniversal;
 using UniversalDashboard.Interfaces;
 using UniversalDashboard.Models;
@@ -52,18 +51,15 @@ namespace UniversalDashboard.Execution
             using (var powerShell = PowerShell.Create())
             {
                 runspaceReference.SetRunspace(powerShell);
+                var sessionState = runspaceReference.Runspace.SessionStateProxy;
 
                 foreach (var variable in context.Variables)
                 {
-                    powerShell.SetVariable(variable.Key, variable.Value);
-                    powerShell.AddStatement();
+                    sessionState.SetVariable(variable.Key, variable.Value);
                 }
-                powerShell.SetVariable("Headers", context.Headers);
-                powerShell.AddStatement();
-                powerShell.SetVariable("Cookies", context.Cookies);
-                powerShell.AddStatement();
-                powerShell.SetVariable("Roles", context.Roles);
-                powerShell.AddStatement();
+                sessionState.SetVariable("Headers", context.Headers);
+                sessionState.SetVariable("Cookies", context.Cookies);
+                sessionState.SetVariable("Roles", context.Roles);
 
                 var parameters = new Dictionary<string, object>();
                 foreach (var parameter in context.Parameters)
@@ -74,8 +70,7 @@ namespace UniversalDashboard.Execution
                     }
                     else if (!context.Variables.ContainsKey(parameter.Key))
                     {
-                        powerShell.SetVariable(parameter.Key, parameter.Value);
-                        powerShell.AddStatement();
+                        sessionState.SetVariable(parameter.Key, parameter.Value);
                     }
                 }
 
