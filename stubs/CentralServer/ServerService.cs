@@ -47,8 +47,7 @@ namespace CentralServer
 
         public ValueTask SetAgentInformation(AgentInformation agentInformation)
         {
-            AgentPort.TrySetResult(agentInformation.Port);
-            return default;
+            return new ValueTask(SetAgentInformationAsync(agentInformation));
         }
 
         public Task SetAgentInformationAsync(AgentInformation agentInformation)
