@@ -1,6 +1,7 @@
 /*
  * Connects host and modules through AppDomain data slots, so modules can reach host functions by
- * string key without referencing host types. Install publishes the log and active-state callbacks.
+ * string key without referencing host types. Install publishes the log and active-state callbacks
+ * and the VRHost.Ui slot through which a module hands in its interface (see HostApi).
  * BusyNow reads a name-to-tick dictionary kept under the VRHost.Busy key.
  */
 using System;
@@ -58,6 +59,7 @@ namespace VRHost
             {
                 try { UsageTracker.SetActive(module, active); } catch { }
             }));
+            AppDomain.CurrentDomain.SetData("VRHost.Ui", (Action<string, object?>)HostApi.Claim);
         }
     }
 }

@@ -91,7 +91,7 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new GUISkin();
 
         /// <summary>O que foi desenhado nos Repaint desde a ultima limpeza, um controle por linha.</summary>
-        public static readonly List<string> Painted = new();
+        public static readonly List<(string Control, Rect Position, string Text)> Painted = new();
 
         public static void Box(Rect position, string text, GUIStyle? style) => Paint("Box", position, text);
 
@@ -122,7 +122,7 @@ namespace UnityEngine
         private static void Paint(string control, Rect position, string text)
         {
             if (Event.current.type == EventType.Repaint && text.Length > 0)
-                Painted.Add($"{control} {position}: {text}");
+                Painted.Add((control, position, text));
         }
     }
 }
