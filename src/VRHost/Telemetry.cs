@@ -78,7 +78,7 @@ internal static class TelemetryBuffer
     internal static void Requeue(TeleBatch batch)
     {
         var q = _byModule.GetOrAdd(batch.Module, _ => new());
-        foreach (var line in batch.Lines.AsEnumerable().Reverse()) q.Enqueue(line);
+        foreach (var line in batch.Lines) q.Enqueue(line);
         while (q.Count > MaxLinesPerModule)
             q.TryDequeue(out _);
     }

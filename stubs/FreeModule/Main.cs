@@ -2,12 +2,11 @@
  * A small module for the stand-in server's free package. It marks itself active on its first
  * frame, writes what it does to its log and to the host's telemetry through the VRHost.Log slot,
  * shows a line on screen, and reports the chat messages and the first update of each world that
- * reach it. Setting FalharNoInit in its config makes Init throw, to see the host keep the version
- * already running.
+ * reach it. Built with -p:DefineConstants=FALHAR its Init throws, to see the host keep the version
+ * already running when this build replaces the one in the server's folder.
  */
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using Unity.Entities;
 using UnityEngine;
@@ -22,10 +21,11 @@ namespace FreeModule
         private static readonly HashSet<string> _worlds = new();
         private static int _ticks;
 
-        public static void Init(ConfigFile config, ManualLogSource log)
+        public static void Init(ManualLogSource log)
         {
-            if (config.Bind("Teste", "FalharNoInit", false, "Faz o Init falhar (para testar a troca de versao).").Value)
-                throw new InvalidOperationException("FalharNoInit ligado na config");
+#if FALHAR
+            throw new InvalidOperationException("versao quebrada de proposito (FALHAR)");
+#endif
             _log = log;
             _telemetry = AppDomain.CurrentDomain.GetData("VRHost.Log") as Action<string, string, string>;
             Say("iniciado");

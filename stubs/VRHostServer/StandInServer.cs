@@ -25,14 +25,13 @@ public sealed class StandInServer : IAsyncDisposable
     public string Url { get; private set; } = "";
     public string Pin { get; }
 
-    /// <summary>Quantos heartbeats gratis, linhas de telemetria e logins chegaram.</summary>
+    /// <summary>Quantos heartbeats gratis e chamadas de conta (recusadas) chegaram.</summary>
     public int Beats => _beats;
-    public int TelemetryLines => _telemetryLines;
     public int Refused => _refused;
-    private int _beats, _telemetryLines, _refused;
+    private int _beats, _refused;
 
-    /// <summary>Cada lote recebido: modulo e quantidade de linhas.</summary>
-    public ConcurrentQueue<(string Module, int Lines)> Batches { get; } = new();
+    /// <summary>Cada linha de telemetria recebida, com o modulo.</summary>
+    public ConcurrentQueue<(string Module, string Text)> Telemetry { get; } = new();
 
     private sealed record Entry(string Name, string Version, string? EntryType, string? ConfigFile, int Order);
 
@@ -75,10 +74,11 @@ public sealed class StandInServer : IAsyncDisposable
         _app.MapPost("/api/free/telemetry", (JsonElement body) =>
         {
             var module = Text(body, "module");
-            var lines = body.GetProperty("entries").EnumerateArray().Select(e => Text(e, "text")).ToList();
-            Interlocked.Add(ref _telemetryLines, lines.Count);
-            Batches.Enqueue((module, lines.Count));
-            foreach (var line in lines) Console.WriteLine($"[servidor] telemetria {module}: {line}");
+            foreach (var line in body.GetProperty("entries").EnumerateArray().Select(e => Text(e, "text")))
+            {
+                Telemetry.Enqueue((module, line));
+                Console.WriteLine($"[servidor] telemetria {module}: {line}");
+            }
             return Results.Json(new { accepted = true });
         });
         // Conta: login, refresh, troca de senha e tudo o que pede token. Sempre recusado.
