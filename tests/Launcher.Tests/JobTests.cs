@@ -124,7 +124,7 @@ public class JobTests
                 ((Button)pf.AcceptButton).PerformClick();
             }));
             message.Join();
-            Assert.True(pf.Invoke((Func<bool>)(() => pf.Visible && pf.DialogResult == DialogResult.None)) is true);
+            Assert.True((bool)pf.Invoke((Func<bool>)(() => pf.Visible && pf.DialogResult == DialogResult.None)));
             Assert.False(File.Exists(Path.Combine(Launch.Dir, "proxies.txt")));
 
             Tab before = app.Tabs[0];

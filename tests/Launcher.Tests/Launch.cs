@@ -94,7 +94,8 @@ sealed class Launch : IDisposable
 
     public static Thread Answer(DialogResult r)
     {
-        return When(f => f.GetType().Name == "MessageBoxForm", f => f.DialogResult = r);
+        // Tag marks a box already answered, which may stay visible for a moment while it closes.
+        return When(f => f.GetType().Name == "MessageBoxForm" && f.Tag == null, f => { f.Tag = r; f.DialogResult = r; });
     }
 
     public object Field(string name) { return On(() => typeof(MainForm).GetField(name, Any).GetValue(Form)); }
