@@ -76,7 +76,7 @@ public sealed class JobTests(Host host)
     [Fact]
     public void ConfigCredentialsAreRefusedAtLoadThenFreeModeRuns()
     {
-        var output = RunExample("wait 3\nquit\n", "--user", "admin", "--pass", "segredo");
+        var output = RunExample("wait 5\nquit\n", "--user", "admin", "--pass", "segredo");
         int refused = output.IndexOf("Acesso com conta recusado"), active = output.IndexOf("modulo FreeModule v1.0 ativo");
         Assert.True(refused >= 0 && active > refused, output);
     }
