@@ -24,7 +24,6 @@ namespace Unity.Entities
         public static IReadOnlyList<World> All => _all;
 
         public string Name { get; }
-        public bool IsCreated => _all.Contains(this);
 
         public T CreateSystemManaged<T>() where T : SystemBase, new()
         {

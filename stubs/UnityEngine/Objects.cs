@@ -119,8 +119,6 @@ namespace UnityEngine
     {
         public Behaviour() { }
         public Behaviour(IntPtr ptr) : base(ptr) { }
-
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
