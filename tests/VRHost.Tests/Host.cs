@@ -30,7 +30,11 @@ public sealed class Host : IAsyncLifetime
         Until(() => Session.State == HostState.Running);
     }
 
-    public async Task DisposeAsync() => await Server.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
 
     internal static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
