@@ -87,9 +87,6 @@ namespace PowerShellUniversal
     public class InvokeScriptResponse
     {
         [ProtoMember(1)]
-        public long JobId { get; set; }
-
-        [ProtoMember(2)]
         public string Error { get; set; }
     }
 

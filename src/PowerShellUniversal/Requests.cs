@@ -90,9 +90,6 @@ namespace PowerShellUniversal
     {
         [ProtoMember(1)]
         public string Name { get; set; }
-
-        [ProtoMember(2)]
-        public string Vault { get; set; }
     }
 
     [ProtoContract]
@@ -150,9 +147,6 @@ namespace PowerShellUniversal
     {
         [ProtoMember(1)]
         public string Key { get; set; }
-
-        [ProtoMember(2)]
-        public string Culture { get; set; }
     }
 
     [ProtoContract]
