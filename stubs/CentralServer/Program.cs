@@ -112,7 +112,8 @@ namespace CentralServer
         }
 
         /// <summary>
-        /// Starts a dashboard from the startup script and makes each of the server's calls on it once.
+        /// Starts a dashboard from the startup script and makes each of the server's calls on it once,
+        /// then executes each endpoint that the dashboard registered.
         /// </summary>
         private static async Task<int> RunDashboardAsync(string startupScript)
         {
@@ -142,7 +143,12 @@ namespace CentralServer
             };
             Print("ExecuteEndpoint (inline)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(inline), new StringEnumConverter()));
             Print("ExecuteEndpoint (unknown id)", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { ConnectionId = "connection-1", EndpointId = "unknown" }), new StringEnumConverter()));
-            Print("GetDiagnostics", JsonConvert.SerializeObject(await dashboard.GetDiagnostics()));
+            var diagnostics = await dashboard.GetDiagnostics();
+            Print("GetDiagnostics", JsonConvert.SerializeObject(diagnostics));
+            foreach (var endpoint in diagnostics.Endpoints)
+            {
+                Print($"ExecuteEndpoint ({endpoint.Id})", JsonConvert.SerializeObject(await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { ConnectionId = "connection-1", EndpointId = endpoint.Id }), new StringEnumConverter()));
+            }
 
             await dashboard.OnDisconnect("connection-1");
             Print("SessionExists after OnDisconnect", (await dashboard.SessionExists("session-1")).Value.ToString());

@@ -22,6 +22,8 @@ namespace AgentHost.Tests
 
         private const string StartupScript = @"function Get-Greeting($Name) { ""Hello $Name"" }
 $EndpointService.Register([UniversalDashboard.Models.Endpoint]@{ Name = 'admin'; ScriptBlock = 'Get-Greeting admin'; Role = @('Admin') }, $null)
+$Visitor = 'Visitor'
+$EndpointService.Register([UniversalDashboard.Models.Endpoint]@{ Name = 'greet'; ScriptBlock = 'Get-Greeting $Visitor' }, $null)
 @{ type = 'page'; title = 'Home' }";
 
         private static async Task<(UniversalDashboardService, RecordingDashboardClient)> StartAsync(string startupScript, bool authenticated = false)
@@ -57,6 +59,7 @@ $EndpointService.Register([UniversalDashboard.Models.Endpoint]@{ Name = 'admin';
             Assert.Equal(ExecutionResultType.Success, greeting.Type);
             Assert.Equal("[{\"Greeting\":\"Hello World\"}]", greeting.Data);
             Assert.Equal(ExecutionResultType.NotFound, (await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { EndpointId = "unknown" })).Type);
+            Assert.Equal("Hello Visitor", (await dashboard.ExecuteEndpoint(new DashboardExecuteEndpointRequest { EndpointId = "greet", ConnectionId = "c1" })).Data);
 
             var diagnostics = await dashboard.GetDiagnostics();
             Assert.Equal("s1", diagnostics.Sessions.Single().Id);

@@ -127,7 +127,7 @@ namespace UniversalDashboard.Execution
         {
             "$", "^", "?", "_", "args", "input", "MyInvocation", "PSBoundParameters", "PSCmdlet", "PSItem",
             "foreach", "switch", "this", "Error", "LASTEXITCODE", "StackTrace", "PWD", "Matches",
-            "PSScriptRoot", "PSCommandPath", "ExecutionContext", "NestedPromptLevel"
+            "PSScriptRoot", "PSCommandPath", "ExecutionContext", "NestedPromptLevel", "null"
         };
 
         public void Dispose()

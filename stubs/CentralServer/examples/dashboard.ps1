@@ -1,1 +1,3 @@
-@{ type = 'page'; title = 'Example'; children = @(@{ type = 'text'; text = 'Hello' }) }
+$Greeting = 'Hello'
+$EndpointService.Register([UniversalDashboard.Models.Endpoint]@{ Name = 'greeting'; ScriptBlock = '"$Greeting from the dashboard"' })
+@{ type = 'page'; title = 'Example'; children = @(@{ type = 'text'; text = $Greeting }) }
