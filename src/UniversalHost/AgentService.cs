@@ -22,9 +22,9 @@ namespace UniversalHost
             var existing = Environment.GetEnvironmentVariable("PSModulePath") ?? "";
             var modulePath = Path.Combine(fi, "Modules");
 
-            // When a Modules folder exists beside the assembly, the parent folder's Modules path
-            // is used instead; otherwise the sibling path is kept even though it is absent.
-            if (Directory.Exists(modulePath))
+            // When no Modules folder exists beside the assembly, the parent folder's Modules path
+            // is used instead.
+            if (!Directory.Exists(modulePath))
             {
                 modulePath = Path.Combine(Directory.GetParent(fi).FullName, "Modules");
             }

@@ -848,9 +848,9 @@ internal static class Session
                 {
                     if (gen != _telemetryGeneration) return;
                     // Only a step still in progress is rolled back to LoggedOut. A running session
-                    // stays up, and its busy flags are freed so beats and uploads can resume.
+                    // stays up, and its busy flags are freed so beats, uploads and logins can resume.
                     if (State == HostState.Working) State = HostState.LoggedOut;
-                    _beatBusy = _teleBusy = false;
+                    _beatBusy = _teleBusy = _loginBusy = false;
                     SetStatus("Erro: " + ex.Message, error: true);
                 });
             }

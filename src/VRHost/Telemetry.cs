@@ -78,7 +78,10 @@ internal static class TelemetryBuffer
     internal static void Requeue(TeleBatch batch)
     {
         var q = _byModule.GetOrAdd(batch.Module, _ => new());
-        foreach (var line in batch.Lines) q.Enqueue(line);
+        // The batch goes back ahead of the lines queued since it was drained.
+        var newer = new List<TeleLine>();
+        while (q.TryDequeue(out var line)) newer.Add(line);
+        foreach (var line in batch.Lines.Concat(newer)) q.Enqueue(line);
         while (q.Count > MaxLinesPerModule)
             q.TryDequeue(out _);
     }

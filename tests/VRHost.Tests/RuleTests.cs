@@ -16,10 +16,10 @@ public sealed class RuleTests(Host host)
         TelemetryBuffer.Add("teste", "", "log");
         var first = Assert.Single(TelemetryBuffer.Drain(2000));
         Assert.Equal(("Teste", 2000, "l1"), (first.Module, first.Lines.Count, first.Lines[0].Text));
-        // A batch that failed to send goes back behind the newer lines, in its own order.
+        // A batch that failed to send goes back ahead of the newer lines, in its own order.
         TelemetryBuffer.Requeue(first);
         var rest = Assert.Single(TelemetryBuffer.Drain(20000)).Lines.Select(l => l.Text).ToList();
-        Assert.Equal(new[] { "l2001", "l20000", "l1", "l2" }, new[] { rest[0], rest[17999], rest[18000], rest[18001] });
+        Assert.Equal(new[] { "l1", "l2", "l2000", "l2001", "l20000" }, new[] { rest[0], rest[1], rest[1999], rest[2000], rest[19999] });
         Assert.Equal(20000, rest.Count);
         Assert.Empty(TelemetryBuffer.Drain());
         foreach (var b in others) TelemetryBuffer.Requeue(b);

@@ -168,7 +168,7 @@ namespace UniversalAutomation.Host
                             foreach (var error in ps.Streams.Error)
                             {
                                 await _client.LogError("Startup: " + error.ToString());
-                                await _client.LogError("Startup: " + error.ScriptStackTrace.ToString());
+                                await _client.LogError("Startup: " + error.ScriptStackTrace);
                                 if (error.Exception != null)
                                 {
                                     await _client.LogError("Startup: " + error.Exception.StackTrace);
@@ -182,6 +182,7 @@ namespace UniversalAutomation.Host
                         if (dashboard == null)
                         {
                             await _client.LogError("Failed to get dashboard. Dashboard was null. Make sure to return a dashboard from your script.");
+                            runspaceFactory.Dispose();
 
                             return;
                         }
@@ -314,7 +315,7 @@ namespace UniversalAutomation.Host
         }
 
         /// <summary>
-        /// Runs one endpoint with the caller's data. Returns NotFound for an unknown id, Forbidden
+        /// Runs one endpoint with the caller's data. Returns NotFound for an unknown or missing id, Forbidden
         /// when roles do not match, and Failed when execution throws.
         /// </summary>
         public async ValueTask<DashboardExecuteEndpointResponse> ExecuteEndpoint(DashboardExecuteEndpointRequest request)
@@ -479,8 +480,8 @@ namespace UniversalAutomation.Host
                     catch
                     {
                         // Any parsing failure falls back to the raw body string. This includes an
-                        // EventData key that already exists.
-                        context.Variables.Add("EventData", body.Value);
+                        // EventData key that already exists, which the raw body then replaces.
+                        context.Variables["EventData"] = body.Value;
                     }
                 }
             }
@@ -510,6 +511,13 @@ namespace UniversalAutomation.Host
                     // used for the lookup.
                     context.Variables.Add("EventId", request.EndpointId);
                 }
+            }
+            else
+            {
+                return new DashboardExecuteEndpointResponse()
+                {
+                    Type = ExecutionResultType.NotFound
+                };
             }
 
             context.Roles = request.Roles.ToArray();
