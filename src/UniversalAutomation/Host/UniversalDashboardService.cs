@@ -315,8 +315,8 @@ namespace UniversalAutomation.Host
         }
 
         /// <summary>
-        /// Runs one endpoint with the caller's data. Returns NotFound for an unknown or missing id, Forbidden
-        /// when roles do not match, and Failed when execution throws.
+        /// Runs one endpoint with the caller's data. Returns NotFound for an unknown or missing id,
+        /// Forbidden when roles do not match, and Failed when execution throws.
         /// </summary>
         public async ValueTask<DashboardExecuteEndpointResponse> ExecuteEndpoint(DashboardExecuteEndpointRequest request)
         {
