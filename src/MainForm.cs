@@ -377,10 +377,10 @@ internal class MainForm : Form
         // Tabs closed by the user or by app exit are already handled, so this skips a second
         // removal and log line.
         if (t.Closing || closingAll) return;
-        RemoveTab(t, "java tự thoát (mã " + SafeExit(t.Proc) + ")");
+        RemoveTab(t, "java tự thoát (mã " + SafeExitCode(t.Proc) + ")");
     }
 
-    static string SafeExit(Process p)
+    static string SafeExitCode(Process p)
     {
         // ExitCode throws while the process is still running or its exit data is unavailable.
         try { return p.ExitCode.ToString(); }
@@ -466,10 +466,10 @@ internal class MainForm : Form
             Font = new System.Drawing.Font("Segoe UI", 13, GraphicsUnit.Pixel),
         })
         {
-            var qt = new Label { Text = "Số tab muốn thêm:", Location = new Point(12, 16), AutoSize = true };
+            var prompt = new Label { Text = "Số tab muốn thêm:", Location = new Point(12, 16), AutoSize = true };
             var n = new NumericUpDown { Minimum = 1, Maximum = 100, Value = 2, Location = new Point(150, 12), Width = 90 };
             var ok = new Button { Text = "Mở", DialogResult = DialogResult.OK, Location = new Point(150, 52), Width = 90 };
-            f.Controls.AddRange(new Control[] { qt, n, ok });
+            f.Controls.AddRange(new Control[] { prompt, n, ok });
             f.AcceptButton = ok;
             if (f.ShowDialog(this) != DialogResult.OK) return;
             // tab đầu mở ngay, các tab sau giãn mỗi 3 giây để khỏi máy giật
