@@ -16,8 +16,7 @@ public static class EnvironmentVariableService
         var method = typeof(ModuleIntrinsics).GetMethod("GetWindowsPowerShellModulePath", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
         if (method != null)
         {
-            var path = method.Invoke(null, null) as string;
-            return path;
+            return method.Invoke(null, null) as string;
         }
         return null;
     }

@@ -647,8 +647,7 @@ namespace UniversalAutomation.Host
         public async ValueTask<StringRequest> FindAsset(StringRequest message)
         {
             await Task.CompletedTask;
-            var filePath = message.Value;
-            var path = AssetService.Instance.FindAsset(filePath);
+            var path = AssetService.Instance.FindAsset(message.Value);
 
             // Any missing asset gives an empty string, never null.
             if (string.IsNullOrEmpty(path))

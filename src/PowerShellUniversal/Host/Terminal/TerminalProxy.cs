@@ -156,9 +156,7 @@ public class TerminalProxy : System.Management.Automation.Host.PSHost, IHostSupp
 
                 // Errors written through the error stream are appended to the output before this
                 // result. Exceptions thrown here are returned in red text rather than rethrown.
-                var outputStr = powerShellInstance.Invoke<string>().First();
-
-                output.Append(outputStr);
+                output.Append(powerShellInstance.Invoke<string>().First());
 
                 // Normalises newlines to CRLF so the terminal returns the carriage on every line.
                 // For example, on Linux "a\nb" becomes "a\r\nb".
