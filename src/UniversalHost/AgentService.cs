@@ -18,15 +18,15 @@ namespace UniversalHost
         static AgentService()
         {
             // This holds the name of the folder that contains this assembly, not a FileInfo.
-            var fi = new FileInfo(typeof(AgentService).Assembly.Location).DirectoryName;
+            var assemblyDirectory = new FileInfo(typeof(AgentService).Assembly.Location).DirectoryName;
             var existing = Environment.GetEnvironmentVariable("PSModulePath") ?? "";
-            var modulePath = Path.Combine(fi, "Modules");
+            var modulePath = Path.Combine(assemblyDirectory, "Modules");
 
             // When no Modules folder exists beside the assembly, the parent folder's Modules path
             // is used instead.
             if (!Directory.Exists(modulePath))
             {
-                modulePath = Path.Combine(Directory.GetParent(fi).FullName, "Modules");
+                modulePath = Path.Combine(Directory.GetParent(assemblyDirectory).FullName, "Modules");
             }
 
             // Example: existing "A;B" on Windows becomes "M;A;B;", with M searched first. An empty

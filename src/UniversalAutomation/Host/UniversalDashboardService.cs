@@ -367,18 +367,18 @@ namespace UniversalAutomation.Host
                 {
                     if (!context.Files.ContainsKey(upload.Name))
                     {
-                        var u = new Upload()
+                        var file = new Upload()
                         {
                             Name = upload.Value.Name,
                             ContentType = upload.Value.ContentType,
                             FileName = upload.Value.FileName,
                         };
 
-                        context.Files.Add(upload.Name, u);
+                        context.Files.Add(upload.Name, file);
 
                         if (upload.Name.Equals("body", StringComparison.OrdinalIgnoreCase))
                         {
-                            context.Files.Add("EventData", u);
+                            context.Files.Add("EventData", file);
                         }
                     }
                 }
@@ -437,10 +437,10 @@ namespace UniversalAutomation.Host
                                 using (var ps = System.Management.Automation.PowerShell.Create())
                                 {
                                     ps.AddCommand("ConvertFrom-Json").AddParameter("InputObject", body.Value);
-                                    var PSObjectFromJson = ps.Invoke();
-                                    foreach (var obj in PSObjectFromJson)
+                                    var objectsFromJson = ps.Invoke();
+                                    foreach (var jsonObject in objectsFromJson)
                                     {
-                                        foreach (var prop in obj.Properties)
+                                        foreach (var prop in jsonObject.Properties)
                                         {
                                             // Nested objects with this type marker are turned back
                                             // into Upload objects. Only direct properties are
@@ -464,15 +464,15 @@ namespace UniversalAutomation.Host
                                         }
 
                                         // Clean up the $type
-                                        if (obj.Properties.Any(m => m.Name == "$type"))
+                                        if (jsonObject.Properties.Any(m => m.Name == "$type"))
                                         {
                                             // The marker is removed so it never reaches the
                                             // endpoint as a property.
-                                            obj.Properties.Remove("$type");
+                                            jsonObject.Properties.Remove("$type");
                                         }
                                     }
 
-                                    context.Variables.Add("EventData", PSObjectFromJson);
+                                    context.Variables.Add("EventData", objectsFromJson);
                                 }
                             }
                         }

@@ -160,9 +160,9 @@ public class TerminalProxy : System.Management.Automation.Host.PSHost, IHostSupp
 
                 // Normalises newlines to CRLF so the terminal returns the carriage on every line.
                 // For example, on Linux "a\nb" becomes "a\r\nb".
-                var outputStrI = output.ToString().Replace(Environment.NewLine, "\r\n");
-                _history.Add(outputStrI);
-                return outputStrI;
+                var normalizedOutput = output.ToString().Replace(Environment.NewLine, "\r\n");
+                _history.Add(normalizedOutput);
+                return normalizedOutput;
 
             }
             finally
