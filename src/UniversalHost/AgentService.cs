@@ -17,7 +17,6 @@ namespace UniversalHost
     {
         static AgentService()
         {
-            // This holds the name of the folder that contains this assembly, not a FileInfo.
             var assemblyDirectory = new FileInfo(typeof(AgentService).Assembly.Location).DirectoryName;
             var existing = Environment.GetEnvironmentVariable("PSModulePath") ?? "";
             var modulePath = Path.Combine(assemblyDirectory, "Modules");
