@@ -126,7 +126,7 @@ static partial class Cmd
 
                     // Only the first 10 bytes are shown, e.g. a 25-byte blob prints 10 hex pairs
                     // and then "...".
-                    int columns = (int)Math.Min(10, data.Length);
+                    int columns = Math.Min(10, data.Length);
 
                     for (int column = 0; column < columns; column++)
                     {
