@@ -38,8 +38,8 @@ namespace VRHost
         /// New password and its confirmation for the change form; they are cleared together with
         /// _pass after each submit.
         /// </summary>
-        private static string _p1 = "";
-        private static string _p2 = "";
+        private static string _newPass = "";
+        private static string _confirmPass = "";
         private static bool _remember = true;
 
         internal static GUIStyle? Box, Title, Label, Error, Dim, Btn;
@@ -269,32 +269,32 @@ namespace VRHost
         {
             // When the old password is needed, a "Senha atual" row is added, making the form 32 px
             // taller (242 vs 210).
-            bool first = Session.NeedsOldPassword;
-            var area = Center("vrhost.senha", 360f, first ? 242f : 210f);
+            bool needOld = Session.NeedsOldPassword;
+            var area = Center("vrhost.senha", 360f, needOld ? 242f : 210f);
             float x = area.x, y = area.y + 8f;
             GUI.Label(new Rect(x, y, 360f, 24f), "Trocar senha", Title);
             y += 30f;
             GUI.Label(new Rect(x + 14f, y, 332f, 20f), "Primeiro acesso: defina sua senha.", Dim);
             y += 26f;
-            if (first)
+            if (needOld)
             {
                 GUI.Label(new Rect(x + 14f, y + 3f, 110f, 20f), "Senha atual", Label);
                 _pass = TextInput.Field(new Rect(x + 130f, y, 216f, 24f), _pass, 128, '*');
                 y += 32f;
             }
             GUI.Label(new Rect(x + 14f, y + 3f, 110f, 20f), "Nova senha", Label);
-            _p1 = TextInput.Field(new Rect(x + 130f, y, 216f, 24f), _p1, 128, '*');
+            _newPass = TextInput.Field(new Rect(x + 130f, y, 216f, 24f), _newPass, 128, '*');
             y += 32f;
             GUI.Label(new Rect(x + 14f, y + 3f, 110f, 20f), "Confirmar", Label);
-            _p2 = TextInput.Field(new Rect(x + 130f, y, 216f, 24f), _p2, 128, '*');
+            _confirmPass = TextInput.Field(new Rect(x + 130f, y, 216f, 24f), _confirmPass, 128, '*');
             y += 34f;
             if (GUI.Button(new Rect(x + 130f, y, 216f, 28f), "Salvar", Btn))
             {
                 // Focus is dropped before submitting, then all three fields are wiped by the
                 // chained assignment.
                 TextInput.Unfocus();
-                Session.SubmitPassword(_pass, _p1, _p2);
-                _pass = _p2 = _p1 = "";
+                Session.SubmitPassword(_pass, _newPass, _confirmPass);
+                _pass = _confirmPass = _newPass = "";
             }
             y += 34f;
             GUI.Label(new Rect(x + 14f, y, 332f, 24f), Session.Status, Session.StatusIsError ? Error : Dim);
