@@ -362,7 +362,7 @@ internal static class Session
         {
             device_id = FreeId,
             modules = ModuleRuntime.Modules.Where(m => m.Enabled).Select(m => m.Name).ToList(),
-            client = "1.7.1",
+            client = HostPlugin.Version,
             character = GameInfo.Character,
             game_server = GameInfo.ServerName,
             game_server_address = GameInfo.ServerAddress,
@@ -794,7 +794,7 @@ internal static class Session
                         character,
                         game_server = gameServer,
                         game_server_address = gameServerAddress,
-                        client = "1.7.1",
+                        client = HostPlugin.Version,
                         entries = batch.Lines.Select(l => new { ts = l.Ts, source = l.Source, text = l.Text }),
                     };
                     var res = await (joinedFree ? api.FreeTelemetry(body) : api.Telemetry(body)).ConfigureAwait(false);
